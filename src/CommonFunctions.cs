@@ -168,6 +168,16 @@ namespace Braravik.Connector.SharePoint
             context.ExecuteQuery();
         }
 
+        private static Guid? GetTermGuid(string queryTermLabel, ClientRuntimeContext context, string url, NetworkCredential credential,
+            Guid termStoreGuid, Guid termSetGuid)
+        {
+            TermSet termSet = TaxonomySession.GetTaxonomySession(context).TermStores.GetById(termStoreGuid).GetTermSet(termSetGuid);
+            context.Load(termSet.Terms);
+            context.ExecuteQuery();
+
+            return termSet.Terms.Select(term => GetTermGuid(term, queryTermLabel, context)).FirstOrDefault(termGuid => termGuid != null);
+        }
+
         private static Guid? GetTermGuid(Term term, string queryTermLabel, ClientRuntimeContext context)
         {
             if (term.TermsCount == 0)

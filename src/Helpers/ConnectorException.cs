@@ -1,0 +1,11 @@
+using System;
+
+namespace Braravik.Connector.SharePoint.Helpers
+{
+    public class ConnectorException : Exception
+    {
+        public ConnectorException(string message) : base(message)
+        {
+        }
+    }
+}
