@@ -408,7 +408,7 @@ namespace Braravik.Connector.SharePoint
                 string parsedFileName2 = serverFolder.Substring(serverFolder.LastIndexOf('/') + 1);
                 if (library.BaseType == BaseType.GenericList)
                 {
-					UploadListItem(context, library, encodedFileNameWithUniqueTag, uniqueTagExists, out parsedFileName2,
+					UploadListItem(context, library, encodedTagReplacedName, uniqueTagExists, out parsedFileName2,
 						encodedFileNameWithUniqueTag, parsedName, settings, logMessage, serverFolder, sourceFileExtension, documentName, questions, dvMetadataValues);
 				}
                 else // document library
