@@ -81,7 +81,7 @@ namespace Braravik.Connector.SharePoint.Tests
         }
 
         [Fact]
-        public void Errors()
+        public void NullSettingsOrMissingCredential_Throw()
         {
             Assert.Throws<ArgumentNullException>(() => AccessMethodManager.CreateAccessMethod(null, "http://sp.test", new Connection()));
 

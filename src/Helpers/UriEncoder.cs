@@ -32,7 +32,7 @@ namespace Braravik.Connector.SharePoint.Helpers
         /// </summary>
         public static string EncodeSharepointColumnName(string encodedTitle)
         {
-            return Regex.Replace(encodedTitle, "%([0-9A-Fa-f]{2})", match => "_x00" + match.Groups[1].Value.ToLowerInvariant() + "_");
+            return Regex.Replace(encodedTitle, "%([0-9A-Fa-f]{2})", "_x00$1_");
         }
     }
 }
