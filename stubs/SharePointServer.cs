@@ -84,21 +84,26 @@ namespace Microsoft.SharePoint.Client
         internal void AddFolder(string path)
         {
             path = path.TrimEnd('/');
-            Folder(path.Substring(0, path.LastIndexOf('/')));
+            Parent(path, out _);
             if (!Folders.ContainsKey(path))
                 Folders[path] = new FolderData { Path = path };
         }
 
+        private FolderData Parent(string path, out string name)
+        {
+            name = path.Substring(path.LastIndexOf('/') + 1);
+            return Folder(path.Substring(0, path.LastIndexOf('/')));
+        }
+
         internal FileData File(string path)
         {
-            return Folder(path.Substring(0, path.LastIndexOf('/'))).Files.TryGetValue(path.Substring(path.LastIndexOf('/') + 1), out var file) ? file
+            return Parent(path, out var name).Files.TryGetValue(name, out var file) ? file
                 : throw new ServerException("File Not Found: " + path);
         }
 
         internal void Write(string path, byte[] content, bool overwrite)
         {
-            var folder = Folder(path.Substring(0, path.LastIndexOf('/')));
-            var name = path.Substring(path.LastIndexOf('/') + 1);
+            var folder = Parent(path, out var name);
             if (folder.Files.TryGetValue(name, out var file) && !overwrite)
                 throw new ServerException("A file with the name " + path + " already exists.");
             if (file == null)
