@@ -224,7 +224,7 @@ namespace Microsoft.SharePoint.Client
                 var eq = XElement.Parse(query.ViewXml).Descendants("Eq").Single();
                 var field = (string)eq.Element("FieldRef").Attribute("Name");
                 return data().Items.Where(item => item.Fields.ContainsKey(field) && Equals(item.Fields[field], eq.Element("Value").Value))
-                    .Select(item => new ListItem(Context, () => item)).ToList();
+                    .Select(item => new ListItem(Context, () => item));
             });
         }
     }

@@ -140,14 +140,12 @@ namespace Braravik.Connector.SharePoint.Tests
         {
             context.Credentials = null;
             settings.FileName = "Big [SPOUNIQUENUMBER]";
-            var small = Document("small.bin", 1000);
-            var large = Document("large.bin", 7 * 1024 * 1024 + 5);
-            Upload(small);
-            Upload(large);
+            Upload(Document("small.bin", 1000));
+            Upload(Document("large.bin", 7 * 1024 * 1024 + 5));
 
             var files = Files("/Documents");
-            Assert.Equal(System.IO.File.ReadAllBytes(small).Length, files["Big 0.bin"].Length);
-            Assert.Equal(new FileInfo(large).Length, files["Big 1.bin"].Length);
+            Assert.Equal(1000, files["Big 0.bin"].Length);
+            Assert.Equal(7 * 1024 * 1024 + 5, files["Big 1.bin"].Length);
         }
 
         [Fact]
