@@ -550,7 +550,7 @@ namespace Braravik.Connector.SharePoint
                         fieldName = UriEncoder.EncodeSharepointColumnName(fieldName);
 
                         // taxonomy 2013
-                        string fieldValue = field.Value;
+                        string fieldValue = ParseExpression(field.Value, questions, dvMetadataValues);
                         if (field.Type != null && field.Type.Equals(SharePointConstants.TaxonomyFieldTypeString))
                         {
                             var networkCredential = new NetworkCredential(settings.UserName, settings.Password);
@@ -594,9 +594,11 @@ namespace Braravik.Connector.SharePoint
 			catch (Exception)
 			{
 				addedItem.DeleteObject();
+				context.ExecuteQuery();
 
 				// The user might have cancelled the attach, clicked cancel or maybe other errors?
 				// Exit.
+				throw;
 			}
         }
 
@@ -636,7 +638,7 @@ namespace Braravik.Connector.SharePoint
 			// construct the new attachment using the encoded file name and the files true file extension
 			var newAttachment = new AttachmentCreationInformation
             {
-                ContentStream = new FileStream(documentName, FileMode.Open),
+                ContentStream = new FileStream(documentName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite),
                 FileName = attachmentFilename
             };
 
@@ -653,7 +655,7 @@ namespace Braravik.Connector.SharePoint
 
             queryExecutionTask.ContinueWith(task =>
             {
-                logMessage(Properties.Resources.UPLOAD_SUCCESSFUL_LOG_MESSAGE);
+                if (!task.IsFaulted) logMessage(Properties.Resources.UPLOAD_SUCCESSFUL_LOG_MESSAGE);
                 queryExecutionCompleteEvent.Set();
             });
 

@@ -53,12 +53,12 @@ namespace Braravik.Connector.SharePoint.Tests
             return files.ToDictionary(file => file.Name);
         }
 
-        private ListItem Item(string list, string title)
+        private ListItemCollection Items(string list, string title)
         {
             var items = context.Web.Lists.GetByTitle(list).GetItems(new CamlQuery { ViewXml = "<View><Query><Where><Eq><FieldRef Name='Title' /><Value Type='Text'>" + title + "</Value></Eq></Where></Query></View>" });
             context.Load(items);
             context.ExecuteQuery();
-            return items.Single();
+            return items;
         }
 
         [Fact]
@@ -154,13 +154,19 @@ namespace Braravik.Connector.SharePoint.Tests
             settings.DestinationLibraryTitle = "Tasks";
             settings.FileName = "Report [UNIQUENUMBER]";
             settings.Fields.Add(new SharePointLibraryField { Key = "Due", Title = "Due Date", Value = "[Case] due" });
+            Guid store = Guid.NewGuid(), termSet = Guid.NewGuid(), term = Guid.NewGuid();
+            TaxonomySession.GetTaxonomySession(context).TermStores.GetById(store).GetTermSet(termSet).CreateTerm("C-7", 1033, term);
+            settings.Fields.Add(new SharePointLibraryField { Key = "Case", Title = "Case", Value = "[Case]", Type = "TaxonomyFieldType", TermStoreGuid = store, TermSetGuid = termSet });
             Upload(Document("r.txt"));
-            Upload(Document("r.txt"));
+            var held = Document("r.txt");
+            using (new FileStream(held, FileMode.Open, FileAccess.Read, FileShare.Read)) // as an editor holds it open
+                Upload(held);
 
             foreach (var title in new[] { "Report 0", "Report 1" })
             {
-                var item = Item("Tasks", title);
+                var item = Items("Tasks", title).Single();
                 Assert.Equal("C-7 due", item.FieldValues["Due_x0020_Date"]);
+                Assert.Equal("-1;#C-7|" + term, item.FieldValues["Case"]);
                 context.Load(item.AttachmentFiles);
                 context.ExecuteQuery();
                 Assert.Equal(title + ".txt", item.AttachmentFiles.Single().FileName);
@@ -168,12 +174,31 @@ namespace Braravik.Connector.SharePoint.Tests
         }
 
         [Fact]
-        public void IntoList_TakenTitleWithoutUniqueTag_Fails()
+        public void IntoList_FailedAttachmentOrTakenTitleWithoutUniqueTag_Fails()
         {
+            // the item goes again when its attachment can't be sent or read
             settings.DestinationLibraryTitle = "Tasks";
+            settings.FileName = "Dropped";
+            var dropped = false;
+            context.ExecutingWebRequest += (sender, e) =>
+            {
+                if (dropped || log.LastOrDefault()?.StartsWith(Resources.SANITISED_ATTACHMENT_NAME) != true) return;
+                dropped = true;
+                throw new WebException("The connection was closed.");
+            };
+            var error = Assert.Throws<ConnectorException>(() => Upload(Document("r.txt")));
+            Assert.StartsWith(Resources.UPLOAD_ERROR, error.Message);
+            Assert.Empty(Items("Tasks", "Dropped"));
+            Assert.DoesNotContain(Resources.UPLOAD_SUCCESSFUL_LOG_MESSAGE, log);
+
+            settings.FileName = "Missing";
+            error = Assert.Throws<ConnectorException>(() => Upload(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".txt")));
+            Assert.StartsWith(Resources.UPLOAD_ERROR + "Could not find file", error.Message);
+            Assert.Empty(Items("Tasks", "Missing"));
+
             settings.FileName = "Report";
             Upload(Document("r.txt"));
-            var error = Assert.Throws<ConnectorException>(() => Upload(Document("r.txt")));
+            error = Assert.Throws<ConnectorException>(() => Upload(Document("r.txt")));
             Assert.Equal(Resources.UPLOAD_ERROR + Resources.DUPLICATE_LIBRARY_ITEM, error.Message);
         }
 
