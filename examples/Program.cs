@@ -49,6 +49,9 @@ namespace Braravik.Connector.SharePoint.Example
             var files = context.Web.GetFolderByServerRelativeUrl(folder).Files;
             context.Load(files);
             context.ExecuteQuery();
+            foreach (var file in files)
+                context.Load(file.ListItemAllFields);
+            context.ExecuteQuery();
             Console.WriteLine(folder + " holds:");
             foreach (var file in files)
                 Console.WriteLine(file.Name + ", " + file.Length + " bytes, " + string.Join(", ", file.ListItemAllFields.FieldValues.Select(field => field.Key + ": " + field.Value)));
