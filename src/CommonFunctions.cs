@@ -405,16 +405,16 @@ namespace Braravik.Connector.SharePoint
                 // If a library item, Store 'afterTagReplacedFileName' in library item's 'title' field.
                 // This is so that it's easy to view and find uploaded files (required as file path
                 // can be quite relative)
-                string parsedFileName2 = serverFolder.Substring(serverFolder.LastIndexOf('/') + 1);
+                string destinationFileName = serverFolder.Substring(serverFolder.LastIndexOf('/') + 1);
                 if (library.BaseType == BaseType.GenericList)
                 {
-					UploadListItem(context, library, encodedTagReplacedName, uniqueTagExists, out parsedFileName2,
+					UploadListItem(context, library, encodedTagReplacedName, uniqueTagExists, out destinationFileName,
 						encodedFileNameWithUniqueTag, parsedName, settings, logMessage, serverFolder, sourceFileExtension, documentName, questions, dvMetadataValues);
 				}
                 else // document library
                 {
                     // Only if overwrite is false does File exists matter
-                    bool fileExists = filesInTargetFolder.Any(file => file.Name.Equals(parsedFileName2));
+                    bool fileExists = filesInTargetFolder.Any(file => file.Name.Equals(destinationFileName));
 
                     //if document exists and overwrite disabled (in settings)
                     if (!settings.Overwrite & fileExists)
@@ -423,10 +423,10 @@ namespace Braravik.Connector.SharePoint
                         if (uniqueTagExists)
                         {
                             // Generate a unique file name by increasing a counter value in a new variable
-                            parsedFileName2 = GenerateUniqueFileName(ref serverFolder, ref parsedUniqueNumberTag, currentFileName, sourceFileExtension, filesInTargetFolder, '/', questions, dvMetadataValues);
+                            destinationFileName = GenerateUniqueFileName(ref serverFolder, ref parsedUniqueNumberTag, currentFileName, sourceFileExtension, filesInTargetFolder, '/', questions, dvMetadataValues);
 
                             // Update the full file path
-                            serverFolder = sharepointFolderPath + "/" + parsedFileName2;
+                            serverFolder = sharepointFolderPath + "/" + destinationFileName;
                         }
                         else
                         {
@@ -436,7 +436,7 @@ namespace Braravik.Connector.SharePoint
 
                     serverFolder = ReplaceDoubleSlashUrl(serverFolder);
 
-                    logMessage(string.Format(Properties.Resources.DESTINATION_FILE_NAME_LOG_MESSAGE + parsedFileName2));
+                    logMessage(string.Format(Properties.Resources.DESTINATION_FILE_NAME_LOG_MESSAGE + destinationFileName));
                     logMessage(string.Format(Properties.Resources.DESTINATION_SERVER_URL_LOG_MESSAGE + serverFolder));
 
                     // Encode special characters The document may not have been named correctly.
