@@ -196,9 +196,9 @@ namespace Braravik.Connector.SharePoint
             context.ExecuteQuery();
             foreach (Term childTerm in term.Terms)
             {
-                var f = GetTermGuid(childTerm, queryTermLabel, context);
-                if (f != null)
-                    return f;
+                var childTermGuid = GetTermGuid(childTerm, queryTermLabel, context);
+                if (childTermGuid != null)
+                    return childTermGuid;
             }
 
             // can't find the term in children
