@@ -293,7 +293,6 @@ namespace Braravik.Connector.SharePoint
             {
                 var sdkAccessMethod = new SharepointSdkAccessMethod(context);
 
-                var setupUrl = settings.RunTimeUrl;
                 var parsedLibrary = ParseExpression(settings.DestinationLibraryTitle, questions, dvMetadataValues);
                 var parsedFolder = ParseExpression(settings.DestinationFolder, questions, dvMetadataValues);
 
@@ -313,7 +312,7 @@ namespace Braravik.Connector.SharePoint
                     currentFileName = sourceFileName;
                 }
 
-                logMessage(string.Format(Properties.Resources.CONTACTING_SERVER_LOG_MESSAGE + setupUrl));
+                logMessage(string.Format(Properties.Resources.CONTACTING_SERVER_LOG_MESSAGE + settings.RunTimeUrl));
                 List library;
                 try
                 {
@@ -765,7 +764,7 @@ namespace Braravik.Connector.SharePoint
 				fullFolderPath = fullFolderPath + "/" + folderSegment;
 				logMessage(string.Format(Properties.Resources.CREATING_FOLDER + fullFolderPath));
 				CreatePathAux(fullFolderPath, context, library);
-				logMessage(string.Format(Properties.Resources.FOLDER_CREATED));}
+				logMessage(Properties.Resources.FOLDER_CREATED);}
 		}
 
 		private static void CreatePathAux(string folderPath, ClientContext context, List library)
